@@ -15,7 +15,8 @@ namespace RenreNor
         {
             // Names are saved before the base handler runs, so this happens even if a handler
             // cancels the close.
-            SaveCurrentNames();
+            SaveNames();
+            scanCts?.Cancel();
             base.OnFormClosing(e);
         }
 
@@ -34,7 +35,7 @@ namespace RenreNor
             public int Index;
             public string Url = "";
             public Dictionary<string, string> Variables = new();
-            public string Error = "";
+            public string? Error;
         }
 
         /// <summary>

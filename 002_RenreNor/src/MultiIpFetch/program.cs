@@ -21,7 +21,7 @@ internal class Program
 
     private static readonly string[] VarNames = { "PBBIN", "PDBIN", "PABIN", "PEBIN" };
 
-    private static readonly List<string> IpList = new()
+    private static readonly List<string> IpList = Environment.GetEnvironmentVariable("RENRENOR_URLS")?.Split(',').ToList() ?? new()
     {
         "http://10.220.125.191:3000/s",
         "http://10.220.125.192:3000/s",

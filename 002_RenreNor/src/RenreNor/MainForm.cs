@@ -9,7 +9,7 @@ namespace RenreNor;
 /// Shows one card per IpList entry, each with 24 lamps. Device numbers are 1-based IpList
 /// positions, and every dictionary below is keyed by them.
 /// </summary>
-public class MainForm : Form
+public partial class MainForm : Form
 {
     // --- 24 giriş bilgisi için ayarlanabilir değerler ---
     private const int ColumnsPerDevice = 24;   // Her cihazda küçük harici ledda gösterilecek adet
@@ -353,7 +353,7 @@ public class MainForm : Form
     private static readonly string[] VarNames = { "PBBIN", "PDBIN", "PABIN", "PEBIN" };
 
     // Enter the device IP addresses here.
-    private static readonly List<string> IpList = new()
+    private static readonly List<string> IpList = Environment.GetEnvironmentVariable("RENRENOR_URLS")?.Split(',').ToList() ?? new()
     {
         "http://10.220.125.155:250/s",
         "http://10.220.125.145:248/s",
@@ -374,17 +374,6 @@ public class MainForm : Form
     };
 
     private static readonly HttpClient Client = new();
-
-    private class FetchResult
-    {
-        public int Index;
-        public string Url = "";
-        /// <summary>
-        /// Variables is never null, so it can go to UpdateDevice as it is.
-        /// </summary>
-        public Dictionary<string, string> Variables = new();
-        public string? Error;
-    }
 
     private static async Task<FetchResult> FetchOneAsync(int index, string url, CancellationToken outerToken)
     {
@@ -446,56 +435,4 @@ public class MainForm : Form
     }
 
     private void InitializeComponent() { }
-
-    protected override void OnFormClosing(FormClosingEventArgs e)
-    {
-        // Stops the scan loop when the window closes.
-        scanCts?.Cancel();
-        base.OnFormClosing(e);
-    }
-
-    private class InputLed
-    {
-        public Label NameLabel = null!;
-        public Panel Led = null!;
-        public Button RenameButton = null!;
-    }
-
-    /// <summary>
-    /// This is the shape of isimler.json. Input arrays are indexed by input number minus 1.
-    /// </summary>
-    private class SavedNames
-    {
-        public Dictionary<int, string> DeviceNames { get; set; } = new();
-        public Dictionary<int, string[]> InputNames { get; set; } = new();
-    }
-}
-
-public static class Prompt
-{
-    /// <summary>
-    /// Modal. Returns the text on OK, which may be blank, and defaultValue on Cancel or close.
-    /// Callers treat blank as no change.
-    /// </summary>
-    public static string? Show(string title, string message, string? defaultValue)
-    {
-        using var form = new Form
-        {
-            Width = 390,
-            Height = 165,
-            Text = title,
-            StartPosition = FormStartPosition.CenterParent,
-            FormBorderStyle = FormBorderStyle.FixedDialog,
-            MaximizeBox = false,
-            MinimizeBox = false
-        };
-        var label = new Label { Left = 12, Top = 15, Width = 350, Text = message };
-        var textBox = new TextBox { Left = 12, Top = 42, Width = 350, Text = defaultValue };
-        var ok = new Button { Text = "Tamam", Left = 205, Top = 78, Width = 75, DialogResult = DialogResult.OK };
-        var cancel = new Button { Text = "İptal", Left = 287, Top = 78, Width = 75, DialogResult = DialogResult.Cancel };
-        form.Controls.AddRange(new Control[] { label, textBox, ok, cancel });
-        form.AcceptButton = ok;
-        form.CancelButton = cancel;
-        return form.ShowDialog() == DialogResult.OK ? textBox.Text : defaultValue;
-    }
 }
