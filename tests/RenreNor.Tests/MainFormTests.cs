@@ -127,6 +127,13 @@ public class MainFormTests
 
             StartButton(form).PerformClick();
             Assert.Equal("BAŞLAT", StartButton(form).Text);
+
+            // Started again before the stopped loop has unwound: the new scan stays running.
+            StartButton(form).PerformClick();
+            var watch = Stopwatch.StartNew();
+            WaitFor(() => watch.ElapsedMilliseconds > 1000);
+            Assert.Equal("DURDUR", StartButton(form).Text);
+            StartButton(form).PerformClick();
         });
     }
 

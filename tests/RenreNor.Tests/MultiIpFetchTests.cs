@@ -22,6 +22,7 @@ public class MultiIpFetchTests
         string merged = File.ReadAllText(Path.Combine(dir, "merge.json"));
         Assert.Matches("^\\{\"temp\":\"21.5\",\"mode\":\"auto\",\"door\":\"open\",\"count\":\"7\",\"time\":\"\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d\"\\}$", merged);
         Assert.Contains(merged, output);
+        Assert.Contains("[http://127.0.0.1:1/x] ", output);
     }
 
     [Fact]

@@ -56,6 +56,10 @@ namespace MultiIpFetch
             // WhenAll returns results in the same order as the URLs, which fixes the order of keys
             // in the output.
             var results = await Task.WhenAll(tasks);
+            foreach (var r in results)
+            {
+                if (!string.IsNullOrEmpty(r.Error)) Console.WriteLine(r.Error);
+            }
 
             bool anyVariable = results.Any(r => r.Variables.Count > 0);
             // If no reply yields a variable, nothing is written, and an earlier merge.json stays
@@ -90,11 +94,11 @@ namespace MultiIpFetch
         static async Task<FetchResult> FetchAsync(string url, int index)
         {
             // One ten-second token covers both the request and reading the body.
-            var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             try
             {
                 using var http = new HttpClient();
-                var resp = await http.GetAsync(url, cts.Token);
+                using var resp = await http.GetAsync(url, cts.Token);
                 string body;
                 try
                 {

@@ -280,12 +280,11 @@ public partial class MainForm : Form
             var data = new SavedNames { DeviceNames = new Dictionary<int, string>(deviceNames), InputNames = new Dictionary<int, string[]>(inputNames) };
             var options = new JsonSerializerOptions { WriteIndented = true };
             string json = JsonSerializer.Serialize(data, options);
-            // Write failures are swallowed, so a rename stays on screen but may not survive a
-            // restart.
             System.IO.File.WriteAllText(DataFilePath, json);
         }
-        catch
+        catch (Exception ex)
         {
+            MessageBox.Show("İsimler kaydedilemedi: " + ex.Message);
         }
     }
 
@@ -299,19 +298,23 @@ public partial class MainForm : Form
         {
             running = true;
             startStopButton.Text = "DURDUR";
-            scanCts = new CancellationTokenSource();
+            var cts = scanCts = new CancellationTokenSource();
             try
             {
-                await ScanLoopAsync(scanCts.Token);
+                await ScanLoopAsync(cts.Token);
             }
             catch (OperationCanceledException)
             {
             }
             finally
             {
-                // This runs when cancellation ends the loop and restores the idle state.
-                running = false;
-                startStopButton.Text = "BAŞLAT";
+                // This runs when cancellation ends the loop and restores the idle state, unless a
+                // newer scan has started since.
+                if (scanCts == cts)
+                {
+                    running = false;
+                    startStopButton.Text = "BAŞLAT";
+                }
             }
         }
         else
