@@ -34,11 +34,11 @@ internal static class StandIn
     }
 
     /// <summary>
-    /// Runs a built MultiIpFetch of the given part in workDir and returns what it printed.
+    /// Runs the built MultiIpFetch in the given folder under src/MultiIpFetch in workDir and returns what it printed.
     /// </summary>
-    public static string RunFetch(string part, string workDir, string? urls = null)
+    public static string RunFetch(string fetcher, string workDir, string? urls = null)
     {
-        var start = new ProcessStartInfo("dotnet", Path.Combine(Root, part, "src/MultiIpFetch/bin/Debug/net10.0/MultiIpFetch.dll"))
+        var start = new ProcessStartInfo("dotnet", Path.Combine(Root, "src/MultiIpFetch", fetcher, "bin/Debug/net10.0/MultiIpFetch.dll"))
         {
             WorkingDirectory = workDir,
             UseShellExecute = false,
