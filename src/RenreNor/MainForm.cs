@@ -82,8 +82,7 @@ public partial class MainForm : Form
         int height = RowsPerColumn * RowHeight;
         // With one row this gives 20 + 10 = 30, and the group is 64 px tall.
         int cardHeight = height + 10;
-        string defaultDevice = $"CİHAZ {deviceIndex:00}";
-        deviceNames[deviceIndex] = defaultDevice;
+        deviceNames[deviceIndex] = $"CİHAZ {deviceIndex:00}";
         var group = new GroupBox
         {
             Text = deviceNames[deviceIndex] + "   " + IpList[deviceIndex - 1],
@@ -121,7 +120,7 @@ public partial class MainForm : Form
 
         var deviceLeds = new InputLed[ColumnsPerDevice];
         var names = new string[ColumnsPerDevice];
-        for (int gruplar = 0; gruplar < ColumnsPerDevice; gruplar++)
+        for (int columnIndex = 0; columnIndex < ColumnsPerDevice; columnIndex++)
         {
             var column = new TableLayoutPanel
             {
@@ -142,7 +141,7 @@ public partial class MainForm : Form
             {
                 // With RowsPerColumn = 1 this equals the column index. inputNumber is 1-based, so
                 // column 0 is input 1.
-                int localIndex = gruplar * RowsPerColumn + row;
+                int localIndex = columnIndex * RowsPerColumn + row;
                 int inputNumber = localIndex + 1;
 
                 names[localIndex] = $"GİRİŞ-{inputNumber}";

@@ -102,14 +102,14 @@ namespace MultiIpFetch
                 string body;
                 try
                 {
-                    var enc = resp.Content.Headers.ContentType?.CharSet;
+                    var charSet = resp.Content.Headers.ContentType?.CharSet;
                     var bytes = await resp.Content.ReadAsByteArrayAsync(cts.Token);
                     Encoding encoding = Encoding.UTF8;
-                    if (!string.IsNullOrEmpty(enc))
+                    if (!string.IsNullOrEmpty(charSet))
                     {
                         // An unknown charset name makes GetEncoding throw; that is swallowed and
                         // UTF-8 is kept.
-                        try { encoding = Encoding.GetEncoding(enc); } catch { }
+                        try { encoding = Encoding.GetEncoding(charSet); } catch { }
                     }
                     body = encoding.GetString(bytes);
                 }
